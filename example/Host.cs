@@ -22,7 +22,7 @@ public static class Host
         return plugin;
     }
 
-    /// <summary>A new world with one local player; the session starts (Game.Start) on the first frame.</summary>
+    /// <summary>A new world with one local player; the session starts (Game.Start) on the next frame.</summary>
     public static Player NewWorld(bool server, long worldId)
     {
         foreach (GameObject gameObject in World)
@@ -44,7 +44,6 @@ public static class Host
         Player.m_localPlayer = AddPlayer(ZNet.m_uid, "Ada", new Vector3(0f, 0f, 0f));
         Spawn<Hud>();
         Spawn<Game>();
-        Run(FrameSeconds);
         return Player.m_localPlayer;
     }
 
