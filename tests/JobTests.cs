@@ -39,9 +39,7 @@ public class JobTests
     [Fact]
     public void DownedPlayerIsHeldUntilTheTimerEnds()
     {
-        Player local = TestWorld.NewServer();
-        TestWorld.Friend(5f);
-        TestWorld.Hit(local);
+        Player local = TestWorld.Downed();
         Host.Run(1.5f);
         TestWorld.Hit(local);
         Assert.Equal(1f, local.GetHealth());
@@ -56,9 +54,7 @@ public class JobTests
     [Fact]
     public void LethalHitWhileDownKillsWithInvulnerableOff()
     {
-        Player local = TestWorld.NewServer();
-        TestWorld.Friend(5f);
-        TestWorld.Hit(local);
+        Player local = TestWorld.Downed();
         Plugin.Cfg.Invulnerable.Value = false;
         TestWorld.Hit(local);
         Assert.True(local.IsDead());
@@ -68,9 +64,7 @@ public class JobTests
     [Fact]
     public void HoldingTheGiveUpKeyLooksIntoTheLight()
     {
-        Player local = TestWorld.NewServer();
-        TestWorld.Friend(5f);
-        TestWorld.Hit(local);
+        Player local = TestWorld.Downed();
         Host.Run(0.5f);
         ZInput.m_buttons.Add("Use");
         Host.Run(1f);
@@ -145,9 +139,7 @@ public class JobTests
     [Fact]
     public void MonstersSkipADownedPlayerUntilTheyAreUp()
     {
-        Player local = TestWorld.NewServer();
-        TestWorld.Friend(5f);
-        TestWorld.Hit(local);
+        Player local = TestWorld.Downed();
         Host.Run(Host.FrameSeconds);
         Assert.True(local.m_aiSkipTarget);
         ReviveControl.CompleteReviveLocal();
@@ -158,9 +150,7 @@ public class JobTests
     [Fact]
     public void DownedPeriodResumesAfterLoggingBackInToTheSameWorld()
     {
-        Player local = TestWorld.NewServer();
-        TestWorld.Friend(5f);
-        TestWorld.Hit(local);
+        Player local = TestWorld.Downed();
         Host.Run(10f);
         Dictionary<string, string> character = local.m_customData;
 
@@ -195,9 +185,7 @@ public class JobTests
     [Fact]
     public void DisablingThePluginWhileDownKillsAndEnablingAllowsGoingDownAgain()
     {
-        Player local = TestWorld.NewServer();
-        TestWorld.Friend(5f);
-        TestWorld.Hit(local);
+        Player local = TestWorld.Downed();
         TestWorld.Plugin.enabled = false;
         Assert.True(local.IsDead());
         TestWorld.Plugin.enabled = true;

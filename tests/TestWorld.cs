@@ -57,6 +57,15 @@ internal static class TestWorld
         return Host.NewWorld(server, worldId);
     }
 
+    /// <summary>A fresh world whose local player went down from a lethal hit with Bob 5 m away.</summary>
+    public static Player Downed()
+    {
+        Player local = NewServer();
+        Friend(5f);
+        Hit(local);
+        return local;
+    }
+
     public static Player Friend(float distance)
     {
         return Host.AddPlayer(2L, "Bob", new Vector3(distance, 0f, 0f));

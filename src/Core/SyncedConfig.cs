@@ -31,7 +31,7 @@ internal sealed class SyncedConfig
     /// <summary>The value in force: the server's during a session, else this machine's own.</summary>
     public float Get(ConfigEntry<float> entry)
     {
-        return VersionHandshake.SessionActive && _received.TryGetValue(entry.Definition.Key, out float value) ? value : entry.Value;
+        return VersionHandshake.SessionActive && !ZNet.instance.IsServer() && _received.TryGetValue(entry.Definition.Key, out float value) ? value : entry.Value;
     }
 
     /// <summary>On the server, sends the values to every client with a session when one changed.</summary>
