@@ -312,7 +312,6 @@ public class ZNet
     public enum ConnectionStatus
     {
         None,
-        Connecting,
         Connected,
     }
 

@@ -51,7 +51,6 @@ internal static class TestWorld
 
     public static Player NewWorld(bool server, long worldId)
     {
-        _ = Plugin;
         Plugin.Cfg.Invulnerable.Value = true;
         ZInput.m_buttons.Clear();
         return Host.NewWorld(server, worldId);
