@@ -318,6 +318,10 @@ internal static class ReviveControl
                 return;
             }
             HoldDown(player);
+            if (!Machine.IsDowned)
+            {
+                return;
+            }
             UpdateRecordClock(player, time);
             UpdateGiveUp(time);
         }
