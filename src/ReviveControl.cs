@@ -1099,9 +1099,9 @@ internal static class ReviveControl
         GiveUpTracker.SetRequired(_cfg.GiveUpHoldSecondsValue);
         // True while no text entry has focus. The give-up key only counts then, and the tracker is
         // told whether input is usable.
-        bool chatting = !TextEntryActive();
+        bool inputUsable = !TextEntryActive();
         // The tracker is given the time of going down as well as the current time.
-        GiveUpStatus status = GiveUpTracker.Update(now, Machine.DownedAt, chatting && GiveUpKeyHeld(), chatting);
+        GiveUpStatus status = GiveUpTracker.Update(now, Machine.DownedAt, inputUsable && GiveUpKeyHeld(), inputUsable);
         if (status != GiveUpStatus.Completed)
         {
             return;
