@@ -1594,12 +1594,12 @@ internal static class ReviveControl
         {
             return 0f;
         }
-        long endTicks = zdo.GetLong(_endKey, 0L);
+        long endMilliseconds = zdo.GetLong(_endKey, 0L);
         // An end of 0 is the cleared value ClearDown writes, shown as no time left.
-        if (endTicks <= 0L || ZNet.instance == null)
+        if (endMilliseconds <= 0L || ZNet.instance == null)
         {
             return 0f;
         }
-        return ReviveRules.SecondsLeft(ReviveRules.MillisecondsToSeconds(endTicks), ZNet.instance.GetTimeSeconds());
+        return ReviveRules.SecondsLeft(ReviveRules.MillisecondsToSeconds(endMilliseconds), ZNet.instance.GetTimeSeconds());
     }
 }
