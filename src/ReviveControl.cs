@@ -1075,9 +1075,9 @@ internal static class ReviveControl
             {
                 // The name comes from another client and is cut to 40 characters before it is
                 // shown.
-                if (name != null && name.Length > 40)
+                if (name != null && name.Length > ReviveRules.MaxNameLength)
                 {
-                    name = name.Substring(0, 40);
+                    name = name.Substring(0, ReviveRules.MaxNameLength);
                 }
                 reviver.Message(MessageHud.MessageType.Center, string.IsNullOrEmpty(name)
                     ? "You revived them."

@@ -6,7 +6,7 @@ namespace PeldeBex.Revive;
 /// <summary>The plain rules and numbers of reviving.</summary>
 internal static class ReviveRules
 {
-    private const int MaxNameLength = 40;
+    public const int MaxNameLength = 40;
 
     public static bool Within(float distance, float range)
     {
