@@ -171,9 +171,8 @@ internal static class ReviveControl
             {
                 return 0f;
             }
-            float value = GiveUpTracker.Progress;
             // The tracker's value is clamped to 0..1 for the notice.
-            return Math.Max(0f, Math.Min(1f, value));
+            return Math.Max(0f, Math.Min(1f, GiveUpTracker.Progress));
         }
     }
 
@@ -420,7 +419,7 @@ internal static class ReviveControl
             // record.
             return ZNet.instance != null ? ZNet.instance.GetWorldUID() : 0L;
         }
-        catch (System.NullReferenceException)
+        catch (NullReferenceException)
         {
             return 0L;
         }
